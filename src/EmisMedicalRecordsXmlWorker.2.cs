@@ -1,0 +1,82 @@
+using Integrate.Both;
+using Integrate.Both.Enums;
+using Integrate.LowLevel.Interop;
+using Integrate.Server.ExternalApi.LocalServiceApiClient;
+using Integrate.Server.MedicalRecordWriting.Emis;
+using Integrate.SharedFunctions;
+using Integrate.SharedFunctions.Encodings;
+using Integrate.SharedSchemas;
+using Integrate.SharedSchemas.Appointments;
+using Integrate.SharedSchemas.Barcodes;
+using Integrate.SharedSchemas.EHRReadV3;
+using Integrate.SharedSchemas.LocalServiceApi.ClinicalTerms;
+using Integrate.SharedSchemas.LocalServiceApi.Get;
+using Integrate.SharedSchemas.LocalServiceApi.Get.Appointments;
+using Integrate.SharedSchemas.LocalServiceApi.Get.AppointmentTypes;
+using Integrate.SharedSchemas.LocalServiceApi.Get.Demographics;
+using Integrate.SharedSchemas.LocalServiceApi.Get.Encounters;
+using Integrate.SharedSchemas.LocalServiceApi.Get.GP;
+using Integrate.SharedSchemas.LocalServiceApi.Get.Patient;
+using Integrate.SharedSchemas.LocalServiceApi.HealthRecordFileBack;
+using Integrate.SharedSchemas.LocalServiceApi.Post.AddAppointments;
+using Integrate.SharedSchemas.LocalServiceApi.Post.ArriveAppointment;
+using Integrate.SharedSchemas.LocalServiceApi.Post.DemographicUpdateNotification;
+using Integrate.SharedSchemas.LocalServiceApi.Post.GetPatientsByAttributes;
+using Integrate.SharedSchemas.LocalServiceApi.Post.GetPatientsByAttributes.Response;
+using Integrate.SharedSchemas.LocalServiceApi.Post.MatchPatient;
+using Integrate.SharedSchemas.LocalServiceApi.Post.Prescriptions;
+using Integrate.SharedSchemas.LocalServiceApi.Post.RecentPrescriptions;
+using Integrate.SharedSchemas.LocalServiceApi.Post.RegisterPatient;
+using Integrate.SharedSchemas.LocalServiceApi.Post.SaveAndSignConsultationNote;
+using Integrate.SharedSchemas.LocalServiceApi.Post.SaveChangesToConsultation;
+using Integrate.SharedSchemas.LocalServiceApi.Post.TestResult;
+using Integrate.SharedSchemas.LocalServiceApi.Post.TestResultAcknowledgement;
+using Integrate.SharedSchemas.LocalServiceApi.Post.TestResultNotFound;
+using Integrate.SharedSchemas.LocalServiceApi.Post.TestResults;
+using Integrate.SharedSchemas.LocalServiceApi.Post.UpdateAppointmentStatus;
+using Integrate.SharedSchemas.LocalServiceApi.Prescriptions;
+using Integrate.SharedSchemas.LocalServiceApi.QueryLargeData;
+using Newtonsoft.Json;
+using Server.Emis;
+using System.Xml.Serialization;
+using static Integrate.SharedFunctions.Enums;
+using Attachment = Integrate.SharedSchemas.EHRReadV3.Attachment;
+using Encounter = Integrate.SharedSchemas.Appointments.Encounter;
+
+namespace IntegrateEmisWebService
+{
+    partial class EmisMedicalRecordsXmlWorker
+    {
+        /// <summary>
+        /// Builds the note filed back for a kiosk demographic update. The fileBackAsComment flag is
+        /// not read: the result is always typed "Comment", whatever the caller passes.
+        /// </summary>
+        private SnomedFileBackData PrepareDemographicCodeForFileBack(dynamic demographics, bool fileBackAsComment)
+        {
+            _runningLog.DebugLogMessage("EmisMedicalRecordsXmlWorker : PrepareDemographicCodeForFileBack",
+                "Demographic responses will be filed as comments");
+
+            // The header line is always present, so a call where every field is null still yields
+            // a note holding just this line.
+            var notifyMessage = "Patient has updated their personal data at the kiosk.\n";
+
+            // Each field adds a line only when it is not null. An empty string still adds its
+            // label with nothing after it. Fields are read through dynamic, so a misspelt or
+            // absent member fails at run time, not at compile time.
+            notifyMessage += (demographics.gpAddress != null) ? string.Format(" GP address: {0}\n", demographics.gpAddress) : string.Empty;
+            notifyMessage += (demographics.residentialAddress != null) ? string.Format(" Residential address: {0}\n", demographics.residentialAddress) : string.Empty;
+            notifyMessage += (demographics.postCode != null) ? string.Format(" Postcode: {0}\n", demographics.postCode) : string.Empty;
+            notifyMessage += (demographics.homePhone != null) ? string.Format(" Home telephone number: {0}\n", demographics.homePhone) : string.Empty;
+            notifyMessage += (demographics.mobilePhone != null) ? string.Format(" Mobile telephone number: {0}\n", demographics.mobilePhone) : string.Empty;
+            notifyMessage += (demographics.workPhone != null) ? string.Format(" Work telephone number: {0}\n", demographics.workPhone) : string.Empty;
+            notifyMessage += (demographics.email != null) ? string.Format(" Email Address: {0}\n", demographics.email) : string.Empty;
+            notifyMessage += (demographics.nextOfKin != null) ? string.Format(" Next of Kin: {0}\n", demographics.nextOfKin) : string.Empty;
+            notifyMessage += (demographics.preferredName != null) ? string.Format(" Preferred Name: {0}\n", demographics.preferredName) : string.Empty;
+
+            // The clinical code and the title are fixed, so every demographic update is filed
+            // under the same code. The last two arguments are passed as null.
+            var data = new SnomedFileBackData("37331000000100", "Arrive Demographic Update Notification:", notifyMessage, "Comment", null, null);
+            return data;
+        }
+    }
+}
