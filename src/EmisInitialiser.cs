@@ -5,7 +5,7 @@ using Integrate;
 using Integrate.SharedFunctions;
 using Integrate.SharedFunctions.Exceptions;
 using Integrate.SharedSchemas.LocalServiceApi.Pms;
-using Schemas;
+using static IntegrateEmisWebService.Schemas;
 
 namespace IntegrateEmisWebService
 {

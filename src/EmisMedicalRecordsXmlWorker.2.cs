@@ -1,47 +1,8 @@
-using Integrate.Both;
-using Integrate.Both.Enums;
-using Integrate.LowLevel.Interop;
-using Integrate.Server.ExternalApi.LocalServiceApiClient;
-using Integrate.Server.MedicalRecordWriting.Emis;
 using Integrate.SharedFunctions;
-using Integrate.SharedFunctions.Encodings;
 using Integrate.SharedSchemas;
-using Integrate.SharedSchemas.Appointments;
-using Integrate.SharedSchemas.Barcodes;
-using Integrate.SharedSchemas.EHRReadV3;
 using Integrate.SharedSchemas.LocalServiceApi.ClinicalTerms;
-using Integrate.SharedSchemas.LocalServiceApi.Get;
-using Integrate.SharedSchemas.LocalServiceApi.Get.Appointments;
-using Integrate.SharedSchemas.LocalServiceApi.Get.AppointmentTypes;
-using Integrate.SharedSchemas.LocalServiceApi.Get.Demographics;
-using Integrate.SharedSchemas.LocalServiceApi.Get.Encounters;
-using Integrate.SharedSchemas.LocalServiceApi.Get.GP;
-using Integrate.SharedSchemas.LocalServiceApi.Get.Patient;
-using Integrate.SharedSchemas.LocalServiceApi.HealthRecordFileBack;
-using Integrate.SharedSchemas.LocalServiceApi.Post.AddAppointments;
-using Integrate.SharedSchemas.LocalServiceApi.Post.ArriveAppointment;
-using Integrate.SharedSchemas.LocalServiceApi.Post.DemographicUpdateNotification;
-using Integrate.SharedSchemas.LocalServiceApi.Post.GetPatientsByAttributes;
-using Integrate.SharedSchemas.LocalServiceApi.Post.GetPatientsByAttributes.Response;
-using Integrate.SharedSchemas.LocalServiceApi.Post.MatchPatient;
-using Integrate.SharedSchemas.LocalServiceApi.Post.Prescriptions;
-using Integrate.SharedSchemas.LocalServiceApi.Post.RecentPrescriptions;
-using Integrate.SharedSchemas.LocalServiceApi.Post.RegisterPatient;
-using Integrate.SharedSchemas.LocalServiceApi.Post.SaveAndSignConsultationNote;
-using Integrate.SharedSchemas.LocalServiceApi.Post.SaveChangesToConsultation;
-using Integrate.SharedSchemas.LocalServiceApi.Post.TestResult;
-using Integrate.SharedSchemas.LocalServiceApi.Post.TestResultAcknowledgement;
-using Integrate.SharedSchemas.LocalServiceApi.Post.TestResultNotFound;
-using Integrate.SharedSchemas.LocalServiceApi.Post.TestResults;
-using Integrate.SharedSchemas.LocalServiceApi.Post.UpdateAppointmentStatus;
-using Integrate.SharedSchemas.LocalServiceApi.Prescriptions;
-using Integrate.SharedSchemas.LocalServiceApi.QueryLargeData;
 using Newtonsoft.Json;
-using Server.Emis;
 using System.Xml.Serialization;
-using static Integrate.SharedFunctions.Enums;
-using Attachment = Integrate.SharedSchemas.EHRReadV3.Attachment;
-using Encounter = Integrate.SharedSchemas.Appointments.Encounter;
 
 namespace IntegrateEmisWebService
 {

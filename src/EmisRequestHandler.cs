@@ -12,6 +12,7 @@ using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Xml;
+using Location = Integrate.SharedSchemas.LocalServiceApi.Appointment.Location;
 
 namespace IntegrateEmisWebService
 {

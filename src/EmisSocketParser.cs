@@ -12,7 +12,7 @@ using Quartz.Impl;
 using Integrate.SharedFunctions;
 using Integrate.SharedSchemas.Requests;
 using Integrate.SharedSchemas.SocketReturns;
-using Schemas;
+using static IntegrateEmisWebService.Schemas;
 
 namespace IntegrateEmisWebService
 {
@@ -91,7 +91,7 @@ namespace IntegrateEmisWebService
                                 RequestId = request.RequestId ?? "",
                                 Request = JsonConvert.SerializeObject(request.RequestBody)
                             });
-                            SharedErrorGenny.AddRequest(returnReturns.ReadRequest(integrationId));
+                            SharedErrorGenny.AddRequest(returnReturns.ReadRequest(request.RequestId ?? ""));
 
                             string[] mscService = new string[] { "arrival", "ctquestions", "demographics", "sentin", "addappointment", "cancelappointment", "addpatient" };
                             if (_requestController.Attempt(request.Type, (mscService.Contains(request.Type) ? 10 : 3)))
@@ -127,6 +127,19 @@ namespace IntegrateEmisWebService
                     foreach (Thread thread in threads)
                     {
                         thread.Join();
+                    }
+
+                    foreach (string integrationId in request.IntegrationIds)
+                    {
+                        _globalSettings.GetIntegrationSetting(integrationId, out IntegrationSettings storedSettings);
+                        if (_globalSettings.GetDataAnalyticsEnabled() && storedSettings.emcom != null && !string.IsNullOrEmpty(storedSettings.SessionId))
+                        {
+                            _scheduler = await StdSchedulerFactory.GetDefaultScheduler();
+                            if (!await _scheduler.CheckExists(new JobKey($"{integrationId}-job", "Emis")))
+                            {
+                                await CreateDataAnalyticsScheduler(integrationId, storedSettings, RunningLog);
+                            }
+                        }
                     }
 
                     string messageBody = "";

@@ -10,7 +10,6 @@ using Integrate.SharedSchemas.LocalServiceApi.Pms;
 using Integrate.SharedSchemas.Requests;
 using Integrate.SharedSchemas.SocketReturns;
 using Newtonsoft.Json;
-using Pms = Integrate.SharedSchemas.Enums.Pms;
 
 namespace IntegrateEmisWebService
 {
@@ -70,10 +69,10 @@ namespace IntegrateEmisWebService
                     emisPmsConnector = new EmisPmsConnector(integrationSetting.emcom, _log);
                 }
 
-                // InitEmis can leave the connector null, for example after a failed login.
-                // Throwing here sends the request down the authentication-failure path instead of
-                // a null reference later.
-                if (emisPmsConnector == null)
+                // InitEmis leaves the connector null, or the session id empty, after a failed
+                // login. Throwing here sends the request down the authentication-failure path
+                // instead of a call on a dead session later.
+                if (emisPmsConnector == null || string.IsNullOrEmpty(sessionId))
                     throw new PmsAuthenticationException("Session is invalid/inactive");
 
                 emisRequestHandler = new EmisRequestHandler(_requestId, _integrationId, sessionId, emisPmsConnector,
@@ -239,8 +238,8 @@ namespace IntegrateEmisWebService
 
                 else if (_queryType.Equals("bookedappointments"))
                 {
-                    // Retired query types throw DeprecatedException. Neither catch below handles
-                    // it, so it propagates to the caller after the finally block runs.
+                    // Retired query types throw DeprecatedException. The catch below reports it as
+                    // a failed return, so one request cannot end the service.
                     throw new DeprecatedException();
                 }
 
@@ -406,6 +405,12 @@ namespace IntegrateEmisWebService
 
                 // Authentication failures, including the null-connector case above, are reported
                 // the same way as COM errors.
+                IntFailedReturn(ex.Message);
+            }
+            catch (DeprecatedException ex)
+            {
+                _log.LogError("EmisWorker", _requestId, _integrationId, "  DEPRECATED REQUEST TYPE " + ex);
+
                 IntFailedReturn(ex.Message);
             }
             finally

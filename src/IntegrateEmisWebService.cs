@@ -47,7 +47,7 @@ namespace IntegrateEmisWebService
 
             _log.LogMessage("OnStart", "Setting read");
             var settingsFileLive = @"C:\Mivabex\Integrate\Settings\IntegrateEmisWebServiceSettings.json";
-            if (@"Unix".Contains(Environment.OSVersion.ToString()))
+            if (Environment.OSVersion.ToString().Contains("Unix"))
             {
                 settingsFileLive =
                     "/etc/mivabex/integrate/settings/EmisSettings.json";
@@ -81,7 +81,7 @@ namespace IntegrateEmisWebService
                 return;
             }
 
-            _globalSettings.SetSites(Site.StringListToSiteList(settings.Sites.ToList()));
+            _globalSettings.SetSites(Integrate.SharedSchemas.Site.StringListToSiteList(settings.Sites.ToList()));
             _globalSettings.SetPort(settings.Port);
             _globalSettings.SetDebug(settings.Debug);
             _globalSettings.SetDataAnalyticsEnabled(settings.DataAnalyticsEnabled);

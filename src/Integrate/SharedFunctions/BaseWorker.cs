@@ -1,0 +1,61 @@
+using Integrate.SharedSchemas.SocketReturns;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace Integrate.SharedFunctions
+{
+    /// <summary>
+    /// One request for one integration. A worker that cannot answer adds a failed return for its
+    /// request id, so the reply still holds a body for it.
+    /// </summary>
+    public abstract class BaseWorker
+    {
+        protected readonly Log _log;
+        protected readonly ReturnReturns _returns;
+        protected readonly string _requestId;
+        protected readonly string _integrationId;
+        protected readonly string _queryType;
+        protected ErrorGenerator _errorGenerator;
+
+        protected BaseWorker(Log log, ReturnReturns returns, string requestId, string integrationId, string queryType)
+        {
+            _log = log;
+            _returns = returns;
+            _requestId = requestId;
+            _integrationId = integrationId;
+            _queryType = queryType;
+        }
+
+        public void SetError(ErrorGenerator errorGenerator)
+        {
+            _errorGenerator = errorGenerator;
+        }
+
+        protected void IntFailedReturn(string message)
+        {
+            AddFailedReturn(message);
+        }
+
+        protected void NoApiReturn()
+        {
+            AddFailedReturn($"No API for request type: {_queryType}");
+        }
+
+        private void AddFailedReturn(string details)
+        {
+            var failure = new JObject
+            {
+                ["type"] = _queryType,
+                ["request_id"] = _requestId,
+                ["integration_id"] = _integrationId,
+                ["status"] = false,
+                ["details"] = details
+            };
+            _returns.AddReturn(new SocketReturn
+            {
+                RequestId = _requestId,
+                ReturnJson = failure.ToString(Formatting.None)
+            });
+        }
+    }
+}
