@@ -65,9 +65,10 @@ namespace IntegrateEmisWebService
                 _log.LogError(@"IntegrateEmisWebService : OnStart",
                     $"Settings file missing. A blank template has been created at {settingsFileLive}");
                 // No worker has started yet, so Terminate only signals the monitor and logs; the
-                // null-conditional calls skip the rest.
+                // null-conditional calls skip the rest. The exception makes the host end the
+                // service, as OnStop alone does not.
                 OnStop();
-                return;
+                throw new ConfigurationErrorsException($"Settings file missing. A blank template has been created at {settingsFileLive}");
             }
 
             var settings =
@@ -78,7 +79,7 @@ namespace IntegrateEmisWebService
                 _log.LogError(@"IntegrateEmisWebService : OnStart",
                     $"Settings file at {settingsFileLive} is missing required settings please update");
                 OnStop();
-                return;
+                throw new ConfigurationErrorsException($"Settings file at {settingsFileLive} is missing required settings please update");
             }
 
             _globalSettings.SetSites(Integrate.SharedSchemas.Site.StringListToSiteList(settings.Sites.ToList()));
