@@ -55,7 +55,11 @@ namespace Integrate.SharedFunctions
             var line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{level}] {string.Join(" : ", parts)}{Environment.NewLine}";
             lock (FileLock)
             {
-                File.AppendAllText(_logFile, line);
+                // Others may read the file while it is written.
+                using (var log = new StreamWriter(new FileStream(_logFile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite)))
+                {
+                    log.Write(line);
+                }
             }
         }
     }
