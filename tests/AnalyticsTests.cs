@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Integrate.SharedFunctions;
@@ -121,8 +120,6 @@ namespace IntegrateEmisWebService.Tests
             return Task.Run(() => Scheduler().GetJobKeys(GroupMatcher<JobKey>.GroupEquals("Emis"))).Result.Count(key => key.Name == $"{integrationId}-job");
         }
 
-        private static int Count(string text) => Regex.Matches(ReadLog(), Regex.Escape(text)).Count;
-
         [Fact]
         public void EnablingSchedulesOneJobPerIntegrationAndDisablingNone()
         {
@@ -140,10 +137,10 @@ namespace IntegrateEmisWebService.Tests
         public void TheJobPostsTheSignedExtractOfTheBookedPatients()
         {
             Request(Settings(true), "an-post");
-            var sent = Count("Data sent successfully.");
+            var sent = LogCount("Data sent successfully.");
             Trigger("an-post");
 
-            Assert.True(WaitFor(() => Count("Data sent successfully.") > sent));
+            Assert.True(WaitFor(() => LogCount("Data sent successfully.") > sent));
             var body = File.ReadAllText(Directory.GetFiles(_posts).Single());
             var records = JArray.Parse(body);
             Assert.Equal(3, records.Count);
@@ -161,9 +158,9 @@ namespace IntegrateEmisWebService.Tests
             try
             {
                 Request(Settings(true), "an-empty");
-                var nothing = Count("No medical record to send");
+                var nothing = LogCount("No medical record to send");
                 Trigger("an-empty");
-                Assert.True(WaitFor(() => Count("No medical record to send") > nothing));
+                Assert.True(WaitFor(() => LogCount("No medical record to send") > nothing));
                 Assert.Empty(Directory.GetFiles(_posts));
             }
             finally

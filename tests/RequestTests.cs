@@ -137,11 +137,12 @@ namespace IntegrateEmisWebService.Tests
         [Fact]
         public void AWrongPasswordFailsUntilTheRightOneIsSent()
         {
+            var denied = LogCount("PmsAuthenticationException: Access denied");
             var failure = JObject.Parse(_service.Send(Message(Integration("pw-int", "wrong-pw"),
                 "{\"request_id\":\"pw1\",\"type\":\"doctors\",\"integration_ids\":[\"pw-int\"]}")))["response"].Single();
             Assert.False((bool)failure["status"]);
             Assert.Equal("Session is invalid/inactive", (string)failure["details"]);
-            Assert.Contains("PmsAuthenticationException: Access denied", ReadLog());
+            Assert.Equal(denied + 1, LogCount("PmsAuthenticationException: Access denied"));
 
             Assert.Equal(2, Ask("doctors", integrationId: "pw-int").Count());
         }
@@ -149,10 +150,11 @@ namespace IntegrateEmisWebService.Tests
         [Fact]
         public void ARequestWithoutAnIdIsLoggedAndStillAnswered()
         {
+            var undetermined = LogCount("Request details could not be determined");
             var reply = JObject.Parse(_service.Send(Message(Integration("req-int"),
                 "{\"request_id\":\"\",\"type\":\"doctors\",\"integration_ids\":[\"req-int\"]}")));
             Assert.Empty(reply["response"]);
-            Assert.Contains("Request details could not be determined", ReadLog());
+            Assert.Equal(undetermined + 1, LogCount("Request details could not be determined"));
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Integrate.SharedFunctions;
@@ -127,13 +128,13 @@ namespace IntegrateEmisWebService.Tests
         }
 
         /// <summary>
-        /// The service's log, read while the service may be writing it.
+        /// How often the text stands in the service's log, read while the service may write it.
         /// </summary>
-        public static string ReadLog()
+        public static int LogCount(string text)
         {
             using (var reader = new StreamReader(new FileStream(LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
-                return reader.ReadToEnd();
+                return Regex.Matches(reader.ReadToEnd(), Regex.Escape(text)).Count;
             }
         }
 

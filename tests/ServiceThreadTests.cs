@@ -108,12 +108,13 @@ namespace IntegrateEmisWebService.Tests
         public void TheFirstStartWritesTheTemplateAndStops()
         {
             File.Delete(SettingsPath);
+            var logged = LogCount($"A blank template has been created at {SettingsPath}");
             Assert.Throws<ConfigurationErrorsException>(() => new TestService().Begin());
             var template = JObject.Parse(File.ReadAllText(SettingsPath));
             Assert.Equal(7471, (int)template["port"]);
             Assert.Equal(new[] { "default" }, template["sites"].Select(site => (string)site));
             Assert.False((bool)template["data_analytics_enabled"]);
-            Assert.Contains($"A blank template has been created at {SettingsPath}", ReadLog());
+            Assert.Equal(logged + 1, LogCount($"A blank template has been created at {SettingsPath}"));
 
             template["sites"] = new JArray();
             File.WriteAllText(SettingsPath, template.ToString());
