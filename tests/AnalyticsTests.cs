@@ -23,8 +23,6 @@ namespace IntegrateEmisWebService.Tests
     [Collection("Service")]
     public class ParserTests
     {
-        private static readonly Log TestLog = new Log(MivabexServices.EmisWeb, "tests");
-
         internal static string Parse(string message, EmisGlobalSettings settings, IResourceController controller)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -78,11 +76,8 @@ namespace IntegrateEmisWebService.Tests
     {
         private readonly string _posts = Path.Combine(Path.GetTempPath(), "posts-" + Guid.NewGuid().ToString("N"));
         private readonly AnalyticsEndpoint.AnalyticsEndpoint _endpoint;
-        private readonly ServiceFixture _service;
-
-        public AnalyticsTests(ServiceFixture service)
+        public AnalyticsTests()
         {
-            _service = service;
             _endpoint = new AnalyticsEndpoint.AnalyticsEndpoint("http://127.0.0.1:18585/", _posts);
             _endpoint.Start();
         }
@@ -153,20 +148,14 @@ namespace IntegrateEmisWebService.Tests
         [Fact]
         public void APracticeWithNoBookingsPostsNothing()
         {
-            var variable = EM_PACC.PatientAccessEMISWebV4_1Class.PracticeFolderVariable;
-            Environment.SetEnvironmentVariable(variable, TestPractice.Create(withBookings: false));
-            try
+            WithPractice(Create(withBookings: false), () =>
             {
                 Request(Settings(true), "an-empty");
                 var nothing = LogCount("No medical record to send");
                 Trigger("an-empty");
                 Assert.True(WaitFor(() => LogCount("No medical record to send") > nothing));
                 Assert.Empty(Directory.GetFiles(_posts));
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable(variable, _service.PracticeFolder);
-            }
+            });
         }
     }
 }

@@ -12,6 +12,8 @@ using IntegrateEmisWebService.Models;
 using Newtonsoft.Json;
 using Xunit;
 
+using static IntegrateEmisWebService.Tests.TestPractice;
+
 namespace IntegrateEmisWebService.Tests
 {
     /// <summary>
@@ -19,7 +21,6 @@ namespace IntegrateEmisWebService.Tests
     /// </summary>
     public class RuleTests
     {
-        private static readonly Log TestLog = new Log(MivabexServices.EmisWeb, "tests");
         private static readonly List<string> ApiUser = new List<string> { "299", "11111111-1111-1111-1111-111111111299" };
 
         /// <summary>
@@ -163,17 +164,13 @@ namespace IntegrateEmisWebService.Tests
     /// </summary>
     public class ConnectorTests
     {
-        private static readonly Log TestLog = new Log(MivabexServices.EmisWeb, "tests");
 
         private static EmisPmsConnector Connector() => new EmisPmsConnector(new PatientAccessEMISWebV4_1Class(), TestLog);
 
         [Fact]
         public void OutcomesOtherThanSuccessThrowTheirDisplayName()
         {
-            var variable = PatientAccessEMISWebV4_1Class.PracticeFolderVariable;
-            var previous = Environment.GetEnvironmentVariable(variable);
-            Environment.SetEnvironmentVariable(variable, TestPractice.Create(withBookings: false));
-            try
+            TestPractice.WithPractice(TestPractice.Create(withBookings: false), () =>
             {
                 var connector = Connector();
                 var init = connector.InitializeWithId(2, "127.0.0.1", "T1", "1", "test", "s");
@@ -187,27 +184,14 @@ namespace IntegrateEmisWebService.Tests
                 Assert.Equal("", connector.GetArrived(session, 1440, 60, 31));
                 Assert.Contains("Test Surgery", connector.GetOrganisation(session));
                 Assert.Equal("Session is not live", Assert.Throws<PmsException>(() => connector.GetOrganisation("dead-session")).Message);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable(variable, previous);
-            }
+            });
         }
 
         [Fact]
         public void InitialisingWithoutAPracticeIsAnAuthenticationFailure()
         {
-            var variable = PatientAccessEMISWebV4_1Class.PracticeFolderVariable;
-            var previous = Environment.GetEnvironmentVariable(variable);
-            Environment.SetEnvironmentVariable(variable, "/nonexistent-practice");
-            try
-            {
-                Assert.Throws<PmsAuthenticationException>(() => Connector().InitializeWithId(2, "127.0.0.1", "T1", "1", "test", "s"));
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable(variable, previous);
-            }
+            TestPractice.WithPractice("/nonexistent-practice", () =>
+                Assert.Throws<PmsAuthenticationException>(() => Connector().InitializeWithId(2, "127.0.0.1", "T1", "1", "test", "s")));
         }
     }
 }

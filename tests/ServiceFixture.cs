@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Integrate.SharedFunctions;
+using Integrate.SharedSchemas.ServiceManagement;
 using Newtonsoft.Json.Linq;
 using Quartz.Impl;
 using Xunit;
@@ -33,6 +34,40 @@ namespace IntegrateEmisWebService.Tests
         public const string SettingsPath = "/etc/mivabex/integrate/settings/EmisSettings.json";
         public const string LogPath = "/var/log/mivabex/integrate/EmisWeb.log";
         private const string Ns = "xmlns=\"http://www.e-mis.com/emisopen/MedicalRecord\"";
+
+        public static readonly Log TestLog = new Log(MivabexServices.EmisWeb, "tests");
+
+        /// <summary>
+        /// Runs the action with the EM_PACC stand-in answering from another practice folder.
+        /// </summary>
+        public static void WithPractice(string folder, Action action)
+        {
+            var variable = EM_PACC.PatientAccessEMISWebV4_1Class.PracticeFolderVariable;
+            var previous = Environment.GetEnvironmentVariable(variable);
+            Environment.SetEnvironmentVariable(variable, folder);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable(variable, previous);
+            }
+        }
+
+        public static string SaveSettings() => File.Exists(SettingsPath) ? File.ReadAllText(SettingsPath) : null;
+
+        public static void RestoreSettings(string saved)
+        {
+            if (saved != null)
+            {
+                File.WriteAllText(SettingsPath, saved);
+            }
+            else
+            {
+                File.Delete(SettingsPath);
+            }
+        }
 
         public static string Create(bool withBookings = true)
         {
@@ -163,7 +198,7 @@ namespace IntegrateEmisWebService.Tests
 
         public ServiceFixture()
         {
-            _savedSettings = File.Exists(TestPractice.SettingsPath) ? File.ReadAllText(TestPractice.SettingsPath) : null;
+            _savedSettings = TestPractice.SaveSettings();
             PracticeFolder = TestPractice.Create();
             Environment.SetEnvironmentVariable(EM_PACC.PatientAccessEMISWebV4_1Class.PracticeFolderVariable, PracticeFolder);
             TestPractice.WriteSettings(Port);
@@ -201,14 +236,7 @@ namespace IntegrateEmisWebService.Tests
             // The service never stops the analytics scheduler; its thread would hold up the
             // runner's unloading of the tests.
             Task.Run(() => StdSchedulerFactory.GetDefaultScheduler().Result.Shutdown()).Wait();
-            if (_savedSettings != null)
-            {
-                File.WriteAllText(TestPractice.SettingsPath, _savedSettings);
-            }
-            else
-            {
-                File.Delete(TestPractice.SettingsPath);
-            }
+            TestPractice.RestoreSettings(_savedSettings);
         }
     }
 

@@ -90,18 +90,11 @@ namespace IntegrateEmisWebService.Tests
     /// </summary>
     public class ServiceLifecycleTests : IDisposable
     {
-        private readonly string _savedSettings = File.Exists(SettingsPath) ? File.ReadAllText(SettingsPath) : null;
+        private readonly string _savedSettings = SaveSettings();
 
         public void Dispose()
         {
-            if (_savedSettings != null)
-            {
-                File.WriteAllText(SettingsPath, _savedSettings);
-            }
-            else
-            {
-                File.Delete(SettingsPath);
-            }
+            RestoreSettings(_savedSettings);
         }
 
         [Fact]

@@ -33,29 +33,24 @@ namespace Integrate.SharedFunctions
 
         protected void IntFailedReturn(string message)
         {
-            AddFailedReturn(message);
-        }
-
-        protected void NoApiReturn()
-        {
-            AddFailedReturn($"No API for request type: {_queryType}");
-        }
-
-        private void AddFailedReturn(string details)
-        {
             var failure = new JObject
             {
                 ["type"] = _queryType,
                 ["request_id"] = _requestId,
                 ["integration_id"] = _integrationId,
                 ["status"] = false,
-                ["details"] = details
+                ["details"] = message
             };
             _returns.AddReturn(new SocketReturn
             {
                 RequestId = _requestId,
                 ReturnJson = failure.ToString(Formatting.None)
             });
+        }
+
+        protected void NoApiReturn()
+        {
+            IntFailedReturn($"No API for request type: {_queryType}");
         }
     }
 }
