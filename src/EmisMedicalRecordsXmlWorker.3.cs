@@ -103,7 +103,7 @@ namespace IntegrateEmisWebService
             // Alcohol State
             if (ct_answersDump.alcohol != null && ct_answersDump.alcohol.alcohol_state == "true")
             {
-                snomedCodes.Add(new SnomedFileBackData("481157015", "Alcohol State", "Patient drinks alcohol. (external data entered by Patient)", fileBackAsComment ? "Comment" : "Problem"));
+                snomedCodes.Add(new SnomedFileBackData("219006", "Alcohol State", "Patient drinks alcohol. (external data entered by Patient)", fileBackAsComment ? "Comment" : "Problem"));
             }
 
             // Alcohol Unit State

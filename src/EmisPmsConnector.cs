@@ -139,8 +139,8 @@ namespace IntegrateEmisWebService
                 throw new PmsException(err);
 
             if (int.TryParse((string)function, out var functionCode) &&
-                functionCode != (int)SetAppointmentStatusOutcome.Succeeded)
-                throw new PmsException(EnumExtensions.GetEnumDisplayValue<SetAppointmentStatusOutcome>(functionCode));
+                functionCode != (int)GetOrganisationOutcome.Succeeded)
+                throw new PmsException(EnumExtensions.GetEnumDisplayValue<GetOrganisationOutcome>(functionCode));
 
             var organisation = (string)organisationInformation;
 
@@ -150,7 +150,7 @@ namespace IntegrateEmisWebService
 
         public void FileRecord(string sessionId, string accessPassword, string patientId, string xml, string attachmentPath)
         {
-            Api.FileRecord(sessionId, accessPassword, patientId, xml, "", out var error, out var function);
+            Api.FileRecord(sessionId, accessPassword, patientId, xml, attachmentPath, out var error, out var function);
 
             var err = (string)error;
             if (!string.IsNullOrEmpty(err))
@@ -193,9 +193,9 @@ namespace IntegrateEmisWebService
                 throw new PmsException(err);
 
             if (int.TryParse((string)function, out var functionCode) &&
-                functionCode != (int)GetAppointmentSessionsOutcome.Succeeded)
+                functionCode != (int)GetSlotsForSessionOutcome.Succeeded)
             {
-                throw new PmsException(EnumExtensions.GetEnumDisplayValue<GetAppointmentSessionsOutcome>(functionCode));
+                throw new PmsException(EnumExtensions.GetEnumDisplayValue<GetSlotsForSessionOutcome>(functionCode));
             }
                 
             var appointmentSession = (string)appointmentSlots;

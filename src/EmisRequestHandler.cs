@@ -186,7 +186,7 @@ namespace IntegrateEmisWebService
             {
                 // Add parameters to thread name so we can identify which thread is running (via Task Manager)
                 // and kill it if necessary
-                requestThread = new Thread(() =>
+                ThreadStart attempt = () =>
                 {
                     // Any count of 5 or more ends the loop. Setting count to 20 is the exit
                     // signal, and the count++ below then makes it 21. A success exits after one
@@ -234,7 +234,8 @@ namespace IntegrateEmisWebService
 
                         count++;
                     }
-                });
+                };
+                requestThread = new Thread(attempt);
 
                 // The name carries the appointment id and start time only so the thread can be
                 // identified in process tools. The hh format is the 12-hour clock, so morning and
@@ -256,6 +257,8 @@ namespace IntegrateEmisWebService
                         //Kill the thread and retry, throw in diagnostics to see
                         //if there's a relationship between Thread died and methods which have had processes skipped or don't work
                         requestThread.Abort();
+                        // An aborted thread cannot be started again, so the retry runs on a new one.
+                        requestThread = new Thread(attempt);
                         requestThread.Name = $"RETRY:{appointmentId}@{DateTime.Now.ToString("yyyy\\-MM\\-ddThh\\:mm\\:ss")}";
                         startTime = DateTime.Now;
                         requestThread.Start();
@@ -329,9 +332,9 @@ namespace IntegrateEmisWebService
                     return "[]";
                 }
 
-                // The argument is not used by GetAllBookedAppointments, which always asks for a
-                // 1440-minute window. A null result (nothing booked, or a failure) leaves
-                // locationIds empty, and only the sites are returned.
+                // One day asks GetAllBookedAppointments for a 1440-minute window. A null result
+                // (nothing booked, or a failure) leaves locationIds empty, and only the sites are
+                // returned.
                 AppointmentSlot[] allBookedAppointments = GetAllBookedAppointments(1);
                 String[] locationIds = new string[0];
 
@@ -701,7 +704,7 @@ namespace IntegrateEmisWebService
                         int slotLengthInMinutes = slot.SlotLength;
 
                         //Emis provides a parsable date/time string without seconds for Slot.StartTime but seconds are required for DateTime.ParseExac, we add them here
-                        var startDate = DateTime.ParseExact(slot.StartTime + ":00", "HH:mm:ss", CultureInfo.InvariantCulture);
+                        var startDate = DateTime.ParseExact(session.Date + " " + slot.StartTime + ":00", "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
                         // Example: StartTime "09:30" with SlotLength 10 gives an EndDate of 09:40
                         // the same day, and SlotLength "600".
                         DateTime endDate = startDate.AddMinutes(slotLengthInMinutes);
@@ -1017,7 +1020,7 @@ namespace IntegrateEmisWebService
         {
             try
             {
-                string bookedAppointmentString = _emisConnector.GetBookedPatients(_sessionId, 1440, 60);
+                string bookedAppointmentString = _emisConnector.GetBookedPatients(_sessionId, 1440 * days, 60);
 
                 if (string.IsNullOrEmpty(bookedAppointmentString))
                 {
@@ -1076,7 +1079,7 @@ namespace IntegrateEmisWebService
                 {
                     // Site DBIDs are long but the call takes an int. A value beyond Int32 range
                     // throws OverflowException, which is caught and ends the loop.
-                    string arrivedAppointments = _emisConnector.GetArrived(_sessionId, 1440, 60, Convert.ToInt32(id));
+                    string arrivedAppointments = _emisConnector.GetArrived(_sessionId, 1440 * days, 60, Convert.ToInt32(id));
 
                     if (String.IsNullOrEmpty(arrivedAppointments))
                     {

@@ -91,6 +91,9 @@ namespace IntegrateEmisWebService
                                         var password = integration.Password;
 
                                         em.Logon((string)em_ra, username, password, out ReturnCode, out ImplicitJournalRef, out JournalRef);
+                                        // A refused logon goes to the catch below, and no connection is stored.
+                                        if (!Int32.TryParse(JournalRef?.ToString(), out var logonCode) || logonCode != (int)LogonOutcome.Succeeded)
+                                            throw new InvalidOutcomeException($"EMIS Logon failed. Outcome: {JournalRef}  Error:\n" + ImplicitJournalRef);
 
                                         // The connection object is stored before the last-used
                                         // time is set. The next pass then counts this connection
@@ -148,6 +151,10 @@ namespace IntegrateEmisWebService
                                     else
                                     {
                                         _runningLog.LogMessage("EmisSessionChecker", integration.CId, integration.TsId + " EMIS GetBookedPatients failed. Outcome:" + emOutcome.GetEnumDisplayValue<global::IntegrateEmisWebService.Enums.GetBookedPatientsOutcome>() + "  Error:\n" + error);
+                                        // Having no patients in the window still proves the session; any other
+                                        // outcome clears it, as the catch below does, so the next pass logs on again.
+                                        if (!emOutcome.Equals((int)GetBookedPatientsOutcome.NoPatientFound))
+                                            _globalSettings.UpdateIntegrationSession(integration.TsId, null, out var success);
                                     }
                                 }
                                 else
@@ -160,9 +167,7 @@ namespace IntegrateEmisWebService
                             {
                                 _runningLog.LogError("EmisSessionChecker", integration.CId, integration.TsId, "   An unexpected error occurred while trying to establish a connection with EMIS.  Error:\n" + e);
                                 // Clearing the session makes the next pass treat this connection
-                                // as disconnected and log on again. A non-success outcome that
-                                // parses as an integer does not reach this catch, so that session
-                                // is kept.
+                                // as disconnected and log on again.
                                 _globalSettings.UpdateIntegrationSession(integration.TsId, null, out var success);
                             }
                         }

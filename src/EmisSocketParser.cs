@@ -167,8 +167,8 @@ namespace IntegrateEmisWebService
                 }
 
                 string echo = ReponseJsonApis(requestType, requestBodyStr);
-                byte[] sendBytes = Encoding.ASCII.GetBytes(echo);
-                string rec = Encoding.ASCII.GetString(sendBytes);
+                byte[] sendBytes = Encoding.UTF8.GetBytes(echo);
+                string rec = Encoding.UTF8.GetString(sendBytes);
 
                 ConnSocket.Send(sendBytes);
                 ConnSocket.Shutdown(SocketShutdown.Both);
@@ -178,8 +178,8 @@ namespace IntegrateEmisWebService
             {
                 string err = "{ \"error\":[" + SharedErrorGenny.GetError(e) + "]}";
                 RunningLog.LogError("EmisSocketParser", "Issue with the parsing process..\n" + e);
-                byte[] sendBytes = Encoding.ASCII.GetBytes(err);
-                string rec = Encoding.ASCII.GetString(sendBytes);
+                byte[] sendBytes = Encoding.UTF8.GetBytes(err);
+                string rec = Encoding.UTF8.GetString(sendBytes);
                 try
                 {
                     ConnSocket.Send(sendBytes);
@@ -189,6 +189,7 @@ namespace IntegrateEmisWebService
                 catch (Exception e2)
                 {
                     RunningLog.LogError("EmisSocketParser", "Socket encountered an issue: \n" + e2);
+                    ConnSocket.Close();
                 }
                 return;
             }

@@ -40,22 +40,22 @@ namespace IntegrateEmisWebService
         /// </summary>
         public void Start()
         {
-            var request = _returns.ReadRequest(_requestId);
-            // The request is kept both as a raw string, for typed deserialising in the Id-list
-            // branches, and as dynamic JSON for field access.
-            dynamic requestJson = JsonConvert.DeserializeObject(request);
-
-            // get the IntegrationSettings
-            _globalSettings.GetIntegrationSetting(_integrationId, out var integrationSetting);
-
-            IEmisPmsConnector emisPmsConnector = null;
-            EmisRequestHandler emisRequestHandler = null;
-            SocketReturn socketReturn = null;
-            EmisMedicalRecordsXmlWorker emisMedicalRecordsXmlWorker = null;
-
-            string sessionId;
             try
             {
+                var request = _returns.ReadRequest(_requestId);
+                // The request is kept both as a raw string, for typed deserialising in the Id-list
+                // branches, and as dynamic JSON for field access.
+                dynamic requestJson = JsonConvert.DeserializeObject(request);
+
+                // get the IntegrationSettings
+                _globalSettings.GetIntegrationSetting(_integrationId, out var integrationSetting);
+
+                IEmisPmsConnector emisPmsConnector = null;
+                EmisRequestHandler emisRequestHandler = null;
+                SocketReturn socketReturn = null;
+                EmisMedicalRecordsXmlWorker emisMedicalRecordsXmlWorker = null;
+
+                string sessionId;
                 // A cached session is reused only when both the session id and the COM object are
                 // present. If either is missing, a fresh EMIS login runs through EmisInitialiser.
                 if (string.IsNullOrEmpty(integrationSetting.SessionId) || integrationSetting.emcom == null)
@@ -410,6 +410,14 @@ namespace IntegrateEmisWebService
             catch (DeprecatedException ex)
             {
                 _log.LogError("EmisWorker", _requestId, _integrationId, "  DEPRECATED REQUEST TYPE " + ex);
+
+                IntFailedReturn(ex.Message);
+            }
+            catch (Exception ex)
+            {
+                // Anything else, such as a request without the fields its type needs, fails this
+                // request alone: escaping the worker thread would end the whole service.
+                _log.LogError("EmisWorker", _requestId, _integrationId, "  REQUEST ERROR " + ex);
 
                 IntFailedReturn(ex.Message);
             }

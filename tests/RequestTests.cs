@@ -57,7 +57,7 @@ namespace IntegrateEmisWebService.Tests
         {
             Assert.Equal(new[] { "601", "602", "601" }, Values(Ask("getpatients"), "integration_patient_id"));
             var asked = Ask("getpatients", ",\"ids\":[\"602\"]");
-            Assert.Equal(new[] { "Pine" }, Values(asked, "last_name"));
+            Assert.Equal(new[] { "Piñero" }, Values(asked, "last_name"));
             Assert.Equal("999602", (string)asked[0]["insurance_no"]);
         }
 
@@ -124,7 +124,8 @@ namespace IntegrateEmisWebService.Tests
         [Fact]
         public void RetiredAndUnknownTypesFailForTheirIntegrationOnly()
         {
-            foreach (var type in new[] { "bookedappointments", "arrivedappointments", "addappointment", "qrisk", "nosuchtype" })
+            // An arrival without its appointment id fails the same way.
+            foreach (var type in new[] { "bookedappointments", "arrivedappointments", "addappointment", "qrisk", "nosuchtype", "arrival" })
             {
                 var failure = Ask(type);
                 Assert.False((bool)failure["status"]);

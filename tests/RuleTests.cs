@@ -1,15 +1,18 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Xml;
 using EM_PACC;
 using Integrate.SharedFunctions;
 using Integrate.SharedFunctions.Exceptions;
+using Integrate.SharedSchemas.LocalServiceApi.Appointment;
 using Integrate.SharedSchemas.LocalServiceApi.ClinicalTerms;
 using Integrate.SharedSchemas.LocalServiceApi.Pms;
 using Integrate.SharedSchemas.ServiceManagement;
 using IntegrateEmisWebService.Models;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 using static IntegrateEmisWebService.Tests.TestPractice;
@@ -116,8 +119,8 @@ namespace IntegrateEmisWebService.Tests
         [Fact]
         public void QuestionnaireFlagsMustBeTheStringTrue()
         {
-            Assert.Equal(new[] { "170631002", "73211009", "107647005", "133932002" },
-                CtCodes("{\"asthma\":{\"sleep\":\"true\",\"day\":\"false\"},\"diabetes\":{\"diabetes_state\":\"true\",\"weight\":\"70kg\"},\"carer\":{\"carer_state\":\"true\"}}"));
+            Assert.Equal(new[] { "170631002", "73211009", "107647005", "219006", "133932002" },
+                CtCodes("{\"asthma\":{\"sleep\":\"true\",\"day\":\"false\"},\"diabetes\":{\"diabetes_state\":\"true\",\"weight\":\"70kg\"},\"alcohol\":{\"alcohol_state\":\"true\"},\"carer\":{\"carer_state\":\"true\"}}"));
             Assert.Empty(CtCodes("{\"asthma\":{\"sleep\":\"True\"}}"));
         }
 
@@ -184,6 +187,43 @@ namespace IntegrateEmisWebService.Tests
                 Assert.Equal("", connector.GetArrived(session, 1440, 60, 31));
                 Assert.Contains("Test Surgery", connector.GetOrganisation(session));
                 Assert.Equal("Session is not live", Assert.Throws<PmsException>(() => connector.GetOrganisation("dead-session")).Message);
+            });
+        }
+
+        [Fact]
+        public void FilingHandsOnTheAttachment()
+        {
+            var api = new RecordingApi();
+            new EmisPmsConnector(api, TestLog).FileRecord("session", "PASS", "601", "<MedicalRecord/>", "/tmp/letter.pdf");
+            Assert.Equal("/tmp/letter.pdf", api.Attachment);
+        }
+
+        private static EmisRequestHandler Handler(RecordingApi api) =>
+            new EmisRequestHandler("h", "h-int", api.LiveSession(), new EmisPmsConnector(api, TestLog), new EmisGlobalSettings(), TestLog);
+
+        [Fact]
+        public void AppointmentsAreAskedForTheDaysRequested()
+        {
+            TestPractice.WithPractice(TestPractice.Create(), () =>
+            {
+                var api = new RecordingApi();
+                Assert.Equal(4, JArray.Parse(Handler(api).GetAppointments(3)).Count);
+                Assert.Equal(new[] { 3 * 1440, 3 * 1440 }, api.Windows);
+            });
+        }
+
+        [Fact]
+        public void FreeSlotsCarryTheirSessionsDate()
+        {
+            var practice = TestPractice.Create(withBookings: false);
+            File.WriteAllText(Path.Combine(practice, "sessions.xml"), "<AppointmentSessionList xmlns=\"http://www.e-mis.com/emisopen/MedicalRecord\"><AppointmentSession><DBID>71</DBID><Date>02/01/2027</Date>" +
+                "<Site><DBID>31</DBID></Site><HolderList><Holder><DBID>201</DBID></Holder></HolderList></AppointmentSession></AppointmentSessionList>");
+            File.WriteAllText(Path.Combine(practice, "slots-71.xml"), "<SlotList><Slot><DBID>81</DBID><StartTime>09:30</StartTime><SlotLength>10</SlotLength></Slot></SlotList>");
+            TestPractice.WithPractice(practice, () =>
+            {
+                var slot = JsonConvert.DeserializeObject<AppointmentSlot[]>(Handler(new RecordingApi()).GetAppointmentSlots()).Single();
+                Assert.Equal("2027-01-02T09:30:00", slot.StartDate);
+                Assert.Equal("2027-01-02T09:40:00", slot.EndDate);
             });
         }
 

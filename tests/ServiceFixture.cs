@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -92,7 +93,7 @@ namespace IntegrateEmisWebService.Tests
             {
                 File.WriteAllText(Path.Combine(folder, "booked.xml"), Bookings(
                     Booking(8001, "08:00", 601, 1601, "Olive", "Oakes", 201),
-                    Booking(8002, "23:58", 602, 1602, "Paul", "Pine", 202),
+                    Booking(8002, "23:58", 602, 1602, "Paul", "Piñero", 202),
                     Booking(8003, "09:00", 601, 1601, "Olive", "Oakes", 201)));
                 File.WriteAllText(Path.Combine(folder, "arrived-31.xml"), Bookings(
                     Booking(8000, "07:30", 603, 1603, "Quinn", "Quill", 201)));
@@ -187,6 +188,46 @@ namespace IntegrateEmisWebService.Tests
             }
 
             return condition();
+        }
+    }
+
+    /// <summary>
+    /// The EM_PACC stand-in, but it records the windows of the booked and arrived queries and the
+    /// attachment filed, files without a session, and can answer booked queries with an outcome.
+    /// </summary>
+    public class RecordingApi : EM_PACC.PatientAccessEMISWebV4_1Class, EM_PACC.IPatientAccessEMISWebV4_1
+    {
+        public readonly List<int> Windows = new List<int>();
+        public string Attachment;
+        public string BookedOutcome;
+
+        void EM_PACC.IPatientAccessEMISWebV4_1.GetBookedPatients(string sessionId, int within, int before, out object patientBooked, out object error, out object outcome)
+        {
+            Windows.Add(within);
+            GetBookedPatients(sessionId, within, before, out patientBooked, out error, out outcome);
+            outcome = BookedOutcome ?? outcome;
+        }
+
+        void EM_PACC.IPatientAccessEMISWebV4_1.GetArrived(string sessionId, int within, int before, int appsite, out object arrivedAppointments, out object error, out object outcome)
+        {
+            Windows.Add(within);
+            GetArrived(sessionId, within, before, appsite, out arrivedAppointments, out error, out outcome);
+        }
+
+        void EM_PACC.IPatientAccessEMISWebV4_1.FileRecord(string sessionId, string accessPassword, string patientId, string xml, string attachmentPath, out object error, out object outcome)
+        {
+            Attachment = attachmentPath;
+            error = "";
+            outcome = "1";
+        }
+
+        /// <summary>
+        /// A live session on the test practice.
+        /// </summary>
+        public string LiveSession()
+        {
+            var connector = new EmisPmsConnector(this, TestPractice.TestLog);
+            return connector.Logon(connector.InitializeWithId(2, "127.0.0.1", "T1", "1", "test", "s").LoginId, "tester", "right-pw");
         }
     }
 

@@ -67,6 +67,12 @@ namespace IntegrateEmisWebService.Tests
             Assert.Contains("Session is invalid/inactive", reply);
             _service.GlobalSettings.GetIntegrationSetting("chk-int", out var integration);
             Assert.Null(integration.SessionId);
+            var bootstraps = LogCount("chk-int  No current active connection");
+            Assert.True(AfterCheckerPass(() => LogCount("chk-int  No current active connection") > bootstraps));
+            lock (IntegrateServiceMonitor.Instance.LockObject)
+            {
+                Assert.Null(integration.SessionId);
+            }
 
             File.WriteAllText(users, File.ReadAllText(users).Replace("</Users>", "<User><UserName>tester</UserName><Password>late-pw</Password></User></Users>"));
             Assert.True(AfterCheckerPass(() => integration.SessionId != null && integration.emcom != null));
@@ -75,6 +81,10 @@ namespace IntegrateEmisWebService.Tests
             integration.LastUsed = DateTime.Now.AddMinutes(-10);
             Assert.True(AfterCheckerPass(() => integration.LastUsed > DateTime.Now.AddMinutes(-1)));
             Assert.Equal(session, integration.SessionId);
+
+            integration.emcom = new RecordingApi { BookedOutcome = "4" };
+            integration.LastUsed = DateTime.Now.AddMinutes(-10);
+            Assert.True(AfterCheckerPass(() => integration.SessionId != session));
 
             integration.SessionId = "expired-session";
             integration.LastUsed = DateTime.Now.AddMinutes(-10);

@@ -70,6 +70,16 @@ namespace IntegrateEmisWebService.Enums
         NoSessionsFound = 2
     }
 
+    public enum GetOrganisationOutcome
+    {
+        Succeeded = 1
+    }
+
+    public enum GetSlotsForSessionOutcome
+    {
+        Succeeded = 1
+    }
+
     public enum GetArrivedOutcome
     {
         Succeeded = 1,

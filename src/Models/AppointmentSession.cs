@@ -23,7 +23,8 @@ namespace IntegrateEmisWebService.Models
         public string Name { get; set; }
 
         /// <summary>
-        /// Date and times are kept as the raw strings from the XML and are not parsed.
+        /// Date and times are kept as the raw strings from the XML; GetAppointmentSlots reads
+        /// Date as dd/MM/yyyy.
         /// </summary>
         [XmlElement("Date")]
         public string Date { get; set; }
