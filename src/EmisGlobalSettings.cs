@@ -42,9 +42,9 @@ namespace IntegrateEmisWebService
         /// When no TsId matches, the caller gets a new default IntegrationSettings rather than
         /// null, so a miss cannot be detected with a null check.
         /// </summary>
-        public void GetIntegrationSetting(string tsID, out Schemas.IntegrationSettings returnedIntegrSettings)
+        public void GetIntegrationSetting(string tsID, out Schemas.IntegrationSettings returnedIntegrationSettings)
         {
-            returnedIntegrSettings = new Schemas.IntegrationSettings();
+            returnedIntegrationSettings = new Schemas.IntegrationSettings();
 
             // Equals is called on the stored TsId, so a stored entry with a null TsId throws here.
             foreach (var integrationSetting in _runningSettings.Settings)
@@ -52,7 +52,7 @@ namespace IntegrateEmisWebService
                 // find setting with matching ts id
                 if (integrationSetting.TsId.Equals(tsID))
                 {
-                    returnedIntegrSettings = integrationSetting;
+                    returnedIntegrationSettings = integrationSetting;
                     break;
                 }
             }
@@ -62,9 +62,9 @@ namespace IntegrateEmisWebService
         /// This hands out the live list, not a copy, so the caller's changes alter the running
         /// settings.
         /// </summary>
-        public void GetIntegrationSettings(out List<Schemas.IntegrationSettings> reIntegrationSettingsList)
+        public void GetIntegrationSettings(out List<Schemas.IntegrationSettings> integrationSettingsList)
         {
-            reIntegrationSettingsList = _runningSettings.Settings;
+            integrationSettingsList = _runningSettings.Settings;
         }
 
         public int CountIntegrationSetting()

@@ -1117,7 +1117,7 @@ namespace IntegrateEmisWebService
         private List<AppointmentSlot> MapAppointments(Interfaces.IBookedPatients parsedAppointmentList, int appointmentStatus)
         {
             List<AppointmentSlot> mappedList = new List<AppointmentSlot>();
-            SessionHolderList sessionHolnders = parsedAppointmentList.SessionHolderList;
+            SessionHolderList sessionHolders = parsedAppointmentList.SessionHolderList;
 
             foreach (Booked booking in parsedAppointmentList.BookedList.Booked)
             {
@@ -1132,7 +1132,7 @@ namespace IntegrateEmisWebService
                 // Appointment and Patient are dereferenced elsewhere without null checks. Only
                 // this lookup tolerates a missing SessionHolder, in which case no holder matches
                 // and the booking is skipped.
-                SessionHolder clinician = sessionHolnders.SessionHolder.Find((holder) => holder.DBID == booking?.Appointment?.SessionHolder?.DBID);
+                SessionHolder clinician = sessionHolders.SessionHolder.Find((holder) => holder.DBID == booking?.Appointment?.SessionHolder?.DBID);
 
                 if (clinician == null)
                 {

@@ -71,47 +71,46 @@ namespace IntegrateEmisWebService
                             {
                                 IPatientAccessEMISWebV4_1 em = new PatientAccessEMISWebV4_1Class();
 
-                                object ReturnCode;
-                                object em_ra;
-                                object JournalRef;
-                                object ImplicitJournalRef;
+                                object loginId;
+                                object logonOutcome;
+                                object logonError;
 
-                                // logonOutcome arrives as an object and is parsed as text; any
+                                // initOutcome arrives as an object and is parsed as text; any
                                 // value that is not an integer goes to the InvalidOutcomeException
                                 // branch, which the catch below logs.
-                                em.InitializeWithID(2, integration.IP, integration.UCI, integration.VolumeGroup, integration.DatabaseName, integration.SupplierId, out JournalRef, out ImplicitJournalRef, out ReturnCode, out em_ra, out object _outcome, out object logonOutcome, out object ep);
-                                if (Int32.TryParse(logonOutcome.ToString(), out var logoutOcome))
+                                em.InitializeWithID(2, integration.IP, integration.UCI, integration.VolumeGroup, integration.DatabaseName, integration.SupplierId, out _, out _, out _, out loginId, out object initError, out object initOutcome, out object sessionId);
+                                if (Int32.TryParse(initOutcome.ToString(), out var initOutcomeCode))
                                 {
                                     // LicenceAlreadyInUse counts as success as well, so logon
                                     // still goes ahead when the licence is already taken.
-                                    if (logoutOcome.Equals((int)InitializeWithIdOutcome.Success) || logoutOcome.Equals((int)InitializeWithIdOutcome.LicenceAlreadyInUse))
+                                    if (initOutcomeCode.Equals((int)InitializeWithIdOutcome.Success) || initOutcomeCode.Equals((int)InitializeWithIdOutcome.LicenceAlreadyInUse))
                                     {
                                         // -- Logon to EMIS
                                         var username = integration.UserName;
                                         var password = integration.Password;
 
-                                        em.Logon((string)em_ra, username, password, out ReturnCode, out ImplicitJournalRef, out JournalRef);
+                                        em.Logon((string)loginId, username, password, out _, out logonError, out logonOutcome);
                                         // A refused logon goes to the catch below, and no connection is stored.
-                                        if (!Int32.TryParse(JournalRef?.ToString(), out var logonCode) || logonCode != (int)LogonOutcome.Succeeded)
-                                            throw new InvalidOutcomeException($"EMIS Logon failed. Outcome: {JournalRef}  Error:\n" + ImplicitJournalRef);
+                                        if (!Int32.TryParse(logonOutcome?.ToString(), out var logonCode) || logonCode != (int)LogonOutcome.Succeeded)
+                                            throw new InvalidOutcomeException($"EMIS Logon failed. Outcome: {logonOutcome}  Error:\n" + logonError);
 
                                         // The connection object is stored before the last-used
                                         // time is set. The next pass then counts this connection
                                         // as active and idle for less than 300 seconds.
-                                        _globalSettings.UpdateEmisConnection(integration.TsId, em, (string)ep, out var success);
+                                        _globalSettings.UpdateEmisConnection(integration.TsId, em, (string)sessionId, out var success);
                                         _globalSettings.UpdateIntegrationLastUsed(integration.TsId, out success);
                                         _runningLog.LogMessage("EmisSessionChecker", integration.CId, integration.TsId, "  EMIS connection established successfully.");
                                     }
                                     else
                                     {
-                                        _runningLog.LogError("EmisSessionChecker", integration.CId, integration.TsId, "  EMIS connection failed.  Error:\n" + _outcome);
+                                        _runningLog.LogError("EmisSessionChecker", integration.CId, integration.TsId, "  EMIS connection failed.  Error:\n" + initError);
                                         _runningLog.LogMessage("EmisSessionChecker", integration.CId, integration.TsId,
-                                            $"  EMIS InitializeWithID failed. Outcome: {logonOutcome} - {(logoutOcome.GetEnumDisplayValue<global::IntegrateEmisWebService.Enums.InitializeWithIdOutcome>())}  Error:\n" + _outcome);
+                                            $"  EMIS InitializeWithID failed. Outcome: {initOutcome} - {(initOutcomeCode.GetEnumDisplayValue<global::IntegrateEmisWebService.Enums.InitializeWithIdOutcome>())}  Error:\n" + initError);
                                     }
                                 }
                                 else
                                 {
-                                    throw new InvalidOutcomeException($"EMIS InitializeWithID returned an invalid outcome: {logonOutcome}");
+                                    throw new InvalidOutcomeException($"EMIS InitializeWithID returned an invalid outcome: {initOutcome}");
                                 }
                                 // A connection that was just created is never given the keep-alive
                                 // query in the same pass.
@@ -137,7 +136,7 @@ namespace IntegrateEmisWebService
                             {
                                 // This is a small GetBookedPatients query used only to keep the
                                 // session alive; the result data is discarded.
-                                integration.emcom.GetBookedPatients(integration.SessionId, 5, 1, out var em_ra, out var error, out var outcomecode);
+                                integration.emcom.GetBookedPatients(integration.SessionId, 5, 1, out _, out var error, out var outcomecode);
                                 
                                 if (Int32.TryParse((string)outcomecode, out var emOutcome))
                                 {

@@ -27,7 +27,7 @@ namespace IntegrateEmisWebService
             RunningLog = log;
             ReceivedJson = received;
             ConnSocket = sockHandle;
-            SharedErrorGenny = new ErrorGenerator(RunningLog);
+            SharedErrorGenerator = new ErrorGenerator(RunningLog);
             _requestController = requestController;
             _globalSettings = globalSettings;
         }
@@ -43,9 +43,9 @@ namespace IntegrateEmisWebService
                     IntegrationSettings clinicIntegrationSettings = new IntegrationSettings();
                     _globalSettings.GetIntegrationSetting(requestIntegration.Id, out clinicIntegrationSettings);
 
-                    SharedErrorGenny.AddIntegrationSet(JsonConvert.SerializeObject(requestIntegration));
+                    SharedErrorGenerator.AddIntegrationSet(JsonConvert.SerializeObject(requestIntegration));
 
-                    var outIntSett = new IntegrationSettings
+                    var newIntegrationSettings = new IntegrationSettings
                     {
                         TsId = requestIntegration.Id,
                         Type = requestIntegration.Type,
@@ -61,13 +61,13 @@ namespace IntegrateEmisWebService
                     };
                     if (clinicIntegrationSettings.CId != null)
                     {
-                        outIntSett.CId = clinicIntegrationSettings.CId;
-                        _globalSettings.UpdateIntegrationSetting(requestIntegration.Id, outIntSett, out bool result);
+                        newIntegrationSettings.CId = clinicIntegrationSettings.CId;
+                        _globalSettings.UpdateIntegrationSetting(requestIntegration.Id, newIntegrationSettings, out bool result);
                     }
                     else
                     {
-                        outIntSett.CId = _globalSettings.CountIntegrationSetting() + "";
-                        _globalSettings.NewIntegrationSetting(outIntSett);
+                        newIntegrationSettings.CId = _globalSettings.CountIntegrationSetting() + "";
+                        _globalSettings.NewIntegrationSetting(newIntegrationSettings);
                     }
                 }
 
@@ -91,10 +91,10 @@ namespace IntegrateEmisWebService
                                 RequestId = request.RequestId ?? "",
                                 Request = JsonConvert.SerializeObject(request.RequestBody)
                             });
-                            SharedErrorGenny.AddRequest(returnReturns.ReadRequest(request.RequestId ?? ""));
+                            SharedErrorGenerator.AddRequest(returnReturns.ReadRequest(request.RequestId ?? ""));
 
-                            string[] mscService = new string[] { "arrival", "ctquestions", "demographics", "sentin", "addappointment", "cancelappointment", "addpatient" };
-                            if (_requestController.Attempt(request.Type, (mscService.Contains(request.Type) ? 10 : 3)))
+                            string[] patientActionTypes = new string[] { "arrival", "ctquestions", "demographics", "sentin", "addappointment", "cancelappointment", "addpatient" };
+                            if (_requestController.Attempt(request.Type, (patientActionTypes.Contains(request.Type) ? 10 : 3)))
                             {
                                 Action releaseRequest = () =>
                                 {
@@ -111,7 +111,7 @@ namespace IntegrateEmisWebService
 
                                 var requestWorker = new EmisWorker(request.RequestId, integrationId, request.Type, returnReturns, RunningLog, _globalSettings, releaseRequest);
 
-                                requestWorker.SetError(SharedErrorGenny);
+                                requestWorker.SetError(SharedErrorGenerator);
                                 var messageThread = new Thread(requestWorker.Start);
                                 messageThread.Start();
                                 threads.Add(messageThread);
@@ -166,8 +166,8 @@ namespace IntegrateEmisWebService
                
                 }
 
-                string echo = ReponseJsonApis(requestType, requestBodyStr);
-                byte[] sendBytes = Encoding.UTF8.GetBytes(echo);
+                string reply = ResponseJsonApis(requestType, requestBodyStr);
+                byte[] sendBytes = Encoding.UTF8.GetBytes(reply);
                 string rec = Encoding.UTF8.GetString(sendBytes);
 
                 ConnSocket.Send(sendBytes);
@@ -176,7 +176,7 @@ namespace IntegrateEmisWebService
             }
             catch (Exception e)
             {
-                string err = "{ \"error\":[" + SharedErrorGenny.GetError(e) + "]}";
+                string err = "{ \"error\":[" + SharedErrorGenerator.GetError(e) + "]}";
                 RunningLog.LogError("EmisSocketParser", "Issue with the parsing process..\n" + e);
                 byte[] sendBytes = Encoding.UTF8.GetBytes(err);
                 string rec = Encoding.UTF8.GetString(sendBytes);
@@ -208,9 +208,9 @@ namespace IntegrateEmisWebService
             return requestObject;
         }
 
-        private async Task CreateDataAnalyticsScheduler(string integrationId, IntegrationSettings outIntSett, Log dataAnalyticsLog)
+        private async Task CreateDataAnalyticsScheduler(string integrationId, IntegrationSettings integrationSettings, Log dataAnalyticsLog)
         {
-            _scheduler.JobFactory = new IntegrationJobFactory(new EmisPmsConnector(outIntSett.emcom, dataAnalyticsLog), new AWSDataAnalyticsConnector(dataAnalyticsLog), dataAnalyticsLog);
+            _scheduler.JobFactory = new IntegrationJobFactory(new EmisPmsConnector(integrationSettings.emcom, dataAnalyticsLog), new AWSDataAnalyticsConnector(dataAnalyticsLog), dataAnalyticsLog);
 
             // Retrieve configuration values and parse them.                
             if (!int.TryParse(ConfigurationManager.AppSettings["DataAnalyticsWithin"], out int within) ||
@@ -222,7 +222,7 @@ namespace IntegrateEmisWebService
             // Define the job and tie it to our Job class.
             var job = JobBuilder.Create<EmisPatientDataExtractorJob>()
                 .WithIdentity($"{integrationId}-job", "Emis")
-                .UsingJobData("sessionId", outIntSett.SessionId)
+                .UsingJobData("sessionId", integrationSettings.SessionId)
                 .UsingJobData("within", within)
                 .UsingJobData("before", before)
                 .Build();

@@ -21,7 +21,7 @@ namespace IntegrateEmisWebService
     public class IntegrateEmisWebService : ServiceBase
     {
         private Log _log;
-        private Thread _udpAnnoucerThread;
+        private Thread _udpAnnouncerThread;
         private Thread _socketServerThread;
         private Thread _emisCheckerThread;
         private EmisSocketServer _emisSocketServer;
@@ -96,8 +96,8 @@ namespace IntegrateEmisWebService
             // The announcer uses the fixed UDP port 31337, independent of the configured socket
             // port.
             var udpListener = new SharedUdpAnnouncer(31337, _globalSettings.IntegrationName, _log, _globalSettings);
-            _udpAnnoucerThread = new Thread(udpListener.Start);
-            _udpAnnoucerThread.Start();
+            _udpAnnouncerThread = new Thread(udpListener.Start);
+            _udpAnnouncerThread.Start();
 
             _log.LogMessage(@"OnStart", "Starting SOCKET server");
             _emisSocketServer = new EmisSocketServer(_log, _globalSettings, resourceController);
@@ -144,7 +144,7 @@ namespace IntegrateEmisWebService
             _emisSocketServer?.Stop();
 
             _emisCheckerThread?.Join();
-            _udpAnnoucerThread?.Join();
+            _udpAnnouncerThread?.Join();
             _socketServerThread?.Join();
             _log.LogMessage(@"IntegrateEmisWebService : Terminate", message);
         }

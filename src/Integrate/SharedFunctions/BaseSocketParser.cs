@@ -16,13 +16,13 @@ namespace Integrate.SharedFunctions
         protected Log RunningLog { get; set; }
         protected object ReceivedJson { get; set; }
         protected Socket ConnSocket { get; set; }
-        protected ErrorGenerator SharedErrorGenny { get; set; }
+        protected ErrorGenerator SharedErrorGenerator { get; set; }
 
         /// <summary>
         /// Frames the reply as {"type":..,"response":[body,...]}. Each body is already JSON; an
         /// empty one is left out so the reply stays valid JSON.
         /// </summary>
-        protected string ReponseJsonApis(string requestType, List<string> bodies)
+        protected string ResponseJsonApis(string requestType, List<string> bodies)
         {
             var response = string.Join(",", bodies.Where(body => !string.IsNullOrEmpty(body)));
             return "{\"type\":" + JsonConvert.ToString(requestType) + ",\"response\":[" + response + "]}";
