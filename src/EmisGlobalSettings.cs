@@ -28,7 +28,7 @@ namespace IntegrateEmisWebService
             {
                 Sites = Sites,
                 Settings = _integrationSettingsList,
-                Port = 7471,
+                Port = Constants.PortNumber,
                 DataAnalyticsEnabled = false
             };
         }

@@ -3,6 +3,8 @@ using Integrate.SharedFunctions.Exceptions;
 using Integrate.SharedSchemas.LocalServiceApi.Appointment;
 using Integrate.SharedSchemas.LocalServiceApi.ClinicalTerms;
 using Integrate.SharedSchemas.LocalServiceApi.Demographic;
+using Integrate.SharedSchemas.Enums;
+using IntegrateEmisWebService.Enums;
 using IntegrateEmisWebService.Interfaces;
 using IntegrateEmisWebService.Models;
 using Newtonsoft.Json;
@@ -49,7 +51,7 @@ namespace IntegrateEmisWebService
             try
             {
                 //grab EMIS API booked patients xml list string from the last 3 days
-                string bookedPatientsXmlString = _emisConnector.GetBookedPatients(_sessionId, 4320, 60);
+                string bookedPatientsXmlString = _emisConnector.GetBookedPatients(_sessionId, Constants.ThreeDaysInMinutes, Constants.OneHourInMinutes);
 
                 if (String.IsNullOrEmpty(bookedPatientsXmlString))
                 {
@@ -278,31 +280,31 @@ namespace IntegrateEmisWebService
                     // callers.
                     switch (outcome)
                     {
-                        case -1: //appointment deleted in pms
-                            result = 1;
+                        case (int)SetAppointmentStatusOutcome.AppointmentDeleted: //appointment deleted in pms
+                            result = (int)ArrivalStatus.AppointmentDeleted;
                             break;
-                        case 1: //success
-                            result = 0;
+                        case (int)SetAppointmentStatusOutcome.Succeeded: //success
+                            result = (int)ArrivalStatus.Success;
                             break;
-                        case 2: //appt status not yet available e.g. 'did not wait' which is set after appointment start time
-                            result = 4;
+                        case (int)SetAppointmentStatusOutcome.StatusNotYetAvailable: //appt status not yet available e.g. 'did not wait' which is set after appointment start time
+                            result = (int)ArrivalStatus.StatusNotYetAvailable;
                             break;
-                        case 3: //appt status is not allowed for arrival (invalid value set)
-                            result = 2;
+                        case (int)SetAppointmentStatusOutcome.StatusNotAllowed: //appt status is not allowed for arrival (invalid value set)
+                            result = (int)ArrivalStatus.StatusNotAllowed;
                             break;
-                        case 4: //partial success (W35).Set Volunteer Referral must be disabled in ES
-                            result = 3;
+                        case (int)SetAppointmentStatusOutcome.PartialSuccess: //partial success (W35).Set Volunteer Referral must be disabled in ES
+                            result = (int)ArrivalStatus.PartialSuccess;
                             break;
-                        case 5: //transactional error 'Try again'
-                            result = 5;
+                        case (int)SetAppointmentStatusOutcome.TryAgain: //transactional error 'Try again'
+                            result = (int)ArrivalStatus.TryAgain;
                             break;
                         default:
-                            result = 6;
+                            result = (int)ArrivalStatus.UnknownFailure;
                             break;
                     }
                 }
 
-                _log.LogMessage($"{nameof(EmisRequestHandler)} : {nameof(ArrivePatient)}", _requestId, _integrationId, $"Arrival status: {result} :: { (result == 0 ? "Success" : "Failed")}");
+                _log.LogMessage($"{nameof(EmisRequestHandler)} : {nameof(ArrivePatient)}", _requestId, _integrationId, $"Arrival status: {result} :: { (result == (int)ArrivalStatus.Success ? "Success" : "Failed")}");
                 return result;
             }
             catch (Exception e)
@@ -310,7 +312,7 @@ namespace IntegrateEmisWebService
                 _log.LogError($"{nameof(EmisRequestHandler)} : {nameof(ArrivePatient)}", _requestId, _integrationId, $"Operation unsuccessful, unknown exception thrown: {e} ");
                 // 6 is the same catch-all code used by the switch default, so callers see one
                 // value for "unknown failure".
-                return 6;
+                return (int)ArrivalStatus.UnknownFailure;
             }
         }
 
@@ -498,7 +500,7 @@ namespace IntegrateEmisWebService
             try
             {
                 List<PatientDemographics> patientList = new List<PatientDemographics>();
-                string bookedPatientsXmlString = _emisConnector.GetBookedPatients(_sessionId, 1440, 60);
+                string bookedPatientsXmlString = _emisConnector.GetBookedPatients(_sessionId, Constants.OneDayInMinutes, Constants.OneHourInMinutes);
 
                 if (String.IsNullOrEmpty(bookedPatientsXmlString))
                 {
@@ -582,7 +584,7 @@ namespace IntegrateEmisWebService
             try
             {
                 List<PatientDemographics> patientList = new List<PatientDemographics>();
-                string bookedPatientsXmlString = _emisConnector.GetBookedPatients(_sessionId, 1440, 60);
+                string bookedPatientsXmlString = _emisConnector.GetBookedPatients(_sessionId, Constants.OneDayInMinutes, Constants.OneHourInMinutes);
 
                 if (String.IsNullOrEmpty(bookedPatientsXmlString))
                 {
@@ -1020,7 +1022,7 @@ namespace IntegrateEmisWebService
         {
             try
             {
-                string bookedAppointmentString = _emisConnector.GetBookedPatients(_sessionId, 1440 * days, 60);
+                string bookedAppointmentString = _emisConnector.GetBookedPatients(_sessionId, Constants.OneDayInMinutes * days, Constants.OneHourInMinutes);
 
                 if (string.IsNullOrEmpty(bookedAppointmentString))
                 {
@@ -1032,7 +1034,7 @@ namespace IntegrateEmisWebService
 
                 // Status 1 marks these as booked. GetAllArrivedAppointments uses 2 for the same
                 // mapping.
-                return MapAppointments(bookedPatientsList, 1).ToArray();
+                return MapAppointments(bookedPatientsList, (int)Schemas.AppointmentStatus.Booked).ToArray();
             }
             catch (InvalidOperationException ioe)
             {
@@ -1079,7 +1081,7 @@ namespace IntegrateEmisWebService
                 {
                     // Site DBIDs are long but the call takes an int. A value beyond Int32 range
                     // throws OverflowException, which is caught and ends the loop.
-                    string arrivedAppointments = _emisConnector.GetArrived(_sessionId, 1440 * days, 60, Convert.ToInt32(id));
+                    string arrivedAppointments = _emisConnector.GetArrived(_sessionId, Constants.OneDayInMinutes * days, Constants.OneHourInMinutes, Convert.ToInt32(id));
 
                     if (String.IsNullOrEmpty(arrivedAppointments))
                     {
@@ -1088,7 +1090,7 @@ namespace IntegrateEmisWebService
                     }
 
                     BookedPatients arrivalList = XmlParser<BookedPatients>.ParseFromString(arrivedAppointments);
-                    allArrivedAppointments.AddRange(MapAppointments(arrivalList, 2));
+                    allArrivedAppointments.AddRange(MapAppointments(arrivalList, (int)Schemas.AppointmentStatus.Arrived));
                 }
             }
             catch (InvalidOperationException ioe)

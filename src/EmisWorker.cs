@@ -129,7 +129,7 @@ namespace IntegrateEmisWebService
                         IntegrationPatientId = requestJson.integration_patient_id,
                         IntegrationAppointmentId = requestJson.integration_appointment_id,
                         IntegrationId = _integrationId,
-                        Status = reasonCode == 0,
+                        Status = reasonCode == (int)ArrivalStatus.Success,
                         Reason = reasonCode,
                         Details = details
                     };
@@ -220,7 +220,7 @@ namespace IntegrateEmisWebService
                         IntegrationPatientId = requestJson.integration_patient_id.Value,
                         IntegrationAppointmentId = requestJson.integration_appointment_id.Value,
                         IntegrationId = _integrationId,
-                        Status = reasonCode == 0,
+                        Status = reasonCode == (int)ArrivalStatus.Success,
                         Reason = reasonCode,
                         Details = details
                     };
@@ -332,12 +332,12 @@ namespace IntegrateEmisWebService
                 else if (_queryType.Equals("allappointments"))
                 {
                     
-                    var days = 2;
+                    var days = Constants.DefaultBookedAppDays;
                     int requestedDays = Convert.ToInt32(requestJson.days);
                     // Only values from 1 to 29 inclusive are accepted. Anything else, such as 0, a
                     // negative number or 30, silently falls back to 2 days. Convert.ToInt32 on a
                     // dynamic null yields 0, so a missing "days" field also gets 2.
-                    if (requestedDays >= 1 && requestedDays <= 29)
+                    if (requestedDays >= Constants.MinBookedAppDays && requestedDays <= Constants.MaxBookedAppDays)
                     {
                         days = requestedDays;
                     }

@@ -60,7 +60,7 @@ namespace IntegrateEmisWebService
             if (!fileManager.DoesFileExist(settingsFileLive))
             {
                 settingsWorker.GeneratePmsServiceSettings(settingsFileLive,
-                    MivabexServices.EmisWeb, 7471, false, new[] {@"default"});
+                    MivabexServices.EmisWeb, Constants.PortNumber, false, new[] {@"default"});
 
                 _log.LogError(@"IntegrateEmisWebService : OnStart",
                     $"Settings file missing. A blank template has been created at {settingsFileLive}");
@@ -95,7 +95,7 @@ namespace IntegrateEmisWebService
             _log.LogMessage(@"OnStart", "Starting UDP announcer");
             // The announcer uses the fixed UDP port 31337, independent of the configured socket
             // port.
-            var udpListener = new SharedUdpAnnouncer(31337, _globalSettings.IntegrationName, _log, _globalSettings);
+            var udpListener = new SharedUdpAnnouncer(Constants.BroadcastPort, _globalSettings.IntegrationName, _log, _globalSettings);
             _udpAnnouncerThread = new Thread(udpListener.Start);
             _udpAnnouncerThread.Start();
 
