@@ -14,7 +14,6 @@ namespace IntegrateEmisWebService
     {
         private readonly Schemas.RunningSettings _runningSettings;
         private readonly List<Schemas.IntegrationSettings> _integrationSettingsList;
-        public object System { get; internal set; }
 
         public EmisGlobalSettings()
         {

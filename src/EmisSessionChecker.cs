@@ -83,7 +83,7 @@ namespace IntegrateEmisWebService
                                 {
                                     // LicenceAlreadyInUse counts as success as well, so logon
                                     // still goes ahead when the licence is already taken.
-                                    if (initOutcomeCode.Equals((int)InitializeWithIdOutcome.Success) || initOutcomeCode.Equals((int)InitializeWithIdOutcome.LicenceAlreadyInUse))
+                                    if (initOutcomeCode.Equals((int)InitializeWithIdOutcome.Succeeded) || initOutcomeCode.Equals((int)InitializeWithIdOutcome.LicenceAlreadyInUse))
                                     {
                                         // -- Logon to EMIS
                                         var username = integration.UserName;
@@ -105,7 +105,7 @@ namespace IntegrateEmisWebService
                                     {
                                         _runningLog.LogError("EmisSessionChecker", integration.CId, integration.TsId, "  EMIS connection failed.  Error:\n" + initError);
                                         _runningLog.LogMessage("EmisSessionChecker", integration.CId, integration.TsId,
-                                            $"  EMIS InitializeWithID failed. Outcome: {initOutcome} - {(initOutcomeCode.GetEnumDisplayValue<global::IntegrateEmisWebService.Enums.InitializeWithIdOutcome>())}  Error:\n" + initError);
+                                            $"  EMIS InitializeWithID failed. Outcome: {initOutcome} - {(initOutcomeCode.GetEnumDisplayValue<InitializeWithIdOutcome>())}  Error:\n" + initError);
                                     }
                                 }
                                 else
@@ -142,14 +142,14 @@ namespace IntegrateEmisWebService
                                 {
                                     // OutcomeNotAvailable also refreshes the last-used time, so
                                     // that outcome keeps the session as well.
-                                    if (emOutcome.Equals((int)GetBookedPatientsOutcome.Success) || emOutcome.Equals((int)GetBookedPatientsOutcome.OutcomeNotAvailable))
+                                    if (emOutcome.Equals((int)GetBookedPatientsOutcome.Succeeded) || emOutcome.Equals((int)GetBookedPatientsOutcome.OutcomeNotAvailable))
                                     {
                                         _globalSettings.UpdateIntegrationLastUsed(integration.TsId, out var success);
                                         _runningLog.LogMessage("EmisSessionChecker", integration.CId, integration.TsId + " Successfully retrieved EMIS data.");
                                     }
                                     else
                                     {
-                                        _runningLog.LogMessage("EmisSessionChecker", integration.CId, integration.TsId + " EMIS GetBookedPatients failed. Outcome:" + emOutcome.GetEnumDisplayValue<global::IntegrateEmisWebService.Enums.GetBookedPatientsOutcome>() + "  Error:\n" + error);
+                                        _runningLog.LogMessage("EmisSessionChecker", integration.CId, integration.TsId + " EMIS GetBookedPatients failed. Outcome:" + emOutcome.GetEnumDisplayValue<GetBookedPatientsOutcome>() + "  Error:\n" + error);
                                         // Having no patients in the window still proves the session; any other
                                         // outcome clears it, as the catch below does, so the next pass logs on again.
                                         if (!emOutcome.Equals((int)GetBookedPatientsOutcome.NoPatientFound))

@@ -168,7 +168,6 @@ namespace IntegrateEmisWebService
 
                 string reply = ResponseJsonApis(requestType, requestBodyStr);
                 byte[] sendBytes = Encoding.UTF8.GetBytes(reply);
-                string rec = Encoding.UTF8.GetString(sendBytes);
 
                 ConnSocket.Send(sendBytes);
                 ConnSocket.Shutdown(SocketShutdown.Both);
@@ -179,7 +178,6 @@ namespace IntegrateEmisWebService
                 string err = "{ \"error\":[" + SharedErrorGenerator.GetError(e) + "]}";
                 RunningLog.LogError("EmisSocketParser", "Issue with the parsing process..\n" + e);
                 byte[] sendBytes = Encoding.UTF8.GetBytes(err);
-                string rec = Encoding.UTF8.GetString(sendBytes);
                 try
                 {
                     ConnSocket.Send(sendBytes);
@@ -197,8 +195,8 @@ namespace IntegrateEmisWebService
 
         private RequestObject MapRequestObject(string requestJson)
         {
-            dynamic dynObj = JsonConvert.DeserializeObject((string)ReceivedJson);
-            var requestObject = JsonConvert.DeserializeObject<RequestObject>((string)ReceivedJson);
+            dynamic dynObj = JsonConvert.DeserializeObject(requestJson);
+            var requestObject = JsonConvert.DeserializeObject<RequestObject>(requestJson);
             int idx = 0;
             foreach (var request in dynObj.request)
             {

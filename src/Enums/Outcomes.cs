@@ -3,13 +3,11 @@ using System.ComponentModel.DataAnnotations;
 namespace IntegrateEmisWebService.Enums
 {
     /// <summary>
-    /// Outcome codes of the practice system's calls. Success is 1 in each; Success and Succeeded
-    /// name the same value where both are used.
+    /// Outcome codes of the practice system's calls. Succeeded is 1 in each.
     /// </summary>
     public enum InitializeWithIdOutcome
     {
         Succeeded = 1,
-        Success = Succeeded,
         [Display(Name = "Initialisation failed")]
         Failed = 2,
         IsAlreadyInitialisedWithSessionId = 3,
@@ -33,7 +31,6 @@ namespace IntegrateEmisWebService.Enums
     public enum GetBookedPatientsOutcome
     {
         Succeeded = 1,
-        Success = Succeeded,
         NoPatientFound = 2,
         OutcomeNotAvailable = 3
     }
